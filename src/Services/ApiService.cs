@@ -42,10 +42,10 @@ public class ApiService
     private ApiService()
     {
         // Paths given to requests are relative and have no leading slash, so they resolve under
-        // the api/ segment of this base address.
+        // the api/ segment of this base address. BANK_API_URL, when set, replaces it.
         _http = new HttpClient
         {
-            BaseAddress = new Uri("https://bank-api.example/api/")
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("BANK_API_URL") ?? "https://bank-api.example/api/")
         };
     }
 

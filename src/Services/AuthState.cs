@@ -16,7 +16,7 @@ public class AuthState
     public ApiTransaction[] Transactions { get; private set; } = [];
 
     private static readonly string TokenPath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         "RedDiamondBank", "token.txt");
 
     /// <summary>

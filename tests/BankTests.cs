@@ -167,6 +167,12 @@ public class BankTests
         await vm.RefreshTransactionsCommand.ExecuteAsync(null);
         var tx = Assert.Single(vm.Transactions);
         Assert.Equal((other.User.Username, name, 40m), (tx.FromUser, tx.ToUser, tx.Amount));
+
+        // A session the server no longer knows makes the refresh fail; the error is shown, not thrown.
+        typeof(AuthState).GetProperty(nameof(AuthState.Token))!.SetValue(AuthState.Instance, "expired");
+        await vm.RefreshTransactionsCommand.ExecuteAsync(null);
+        Assert.Equal("Not logged in.", vm.SendStatus);
+        Assert.Single(vm.Transactions);
     }
 
     [Fact]

@@ -81,7 +81,10 @@ public class AuthState
         // The returned user carries the updated balance, so it replaces CurrentUser before the
         // history is fetched again.
         CurrentUser = r.User;
-        await RefreshTransactionsAsync();
+        // The transfer is done once the server answers, so a failed history fetch is not reported
+        // as a failed send; the list catches up on the next refresh.
+        try { await RefreshTransactionsAsync(); }
+        catch { /* ignore */ }
     }
 
     public async Task RefreshTransactionsAsync()

@@ -70,8 +70,15 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task RefreshTransactions()
     {
-        await AuthState.Instance.RefreshTransactionsAsync();
-        Refresh();
+        try
+        {
+            await AuthState.Instance.RefreshTransactionsAsync();
+            Refresh();
+        }
+        catch (Exception ex)
+        {
+            SendStatus = ex.Message;
+        }
     }
 
     [RelayCommand]

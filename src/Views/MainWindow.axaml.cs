@@ -1,7 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Input;
-using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
 using RedDiamondBankWin.ViewModels;
 
 namespace RedDiamondBankWin.Views;

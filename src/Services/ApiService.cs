@@ -1,5 +1,6 @@
 using System;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -80,7 +81,7 @@ public class ApiService
             Content = JsonContent.Create(body, options: _opts)
         };
         if (token != null)
-            req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+            req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
         var resp = await _http.SendAsync(req);
         await EnsureSuccess(resp);
@@ -92,7 +93,7 @@ public class ApiService
     private async Task<T> GetAsync<T>(string path, string token)
     {
         var req = new HttpRequestMessage(HttpMethod.Get, path);
-        req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
         var resp = await _http.SendAsync(req);
         await EnsureSuccess(resp);

@@ -113,8 +113,8 @@ public class ApiService
             string msg;
             try
             {
-                var doc = JsonDocument.Parse(body).RootElement;
-                msg = doc.GetProperty("error").GetString() ?? "Request failed.";
+                var root = JsonDocument.Parse(body).RootElement;
+                msg = root.GetProperty("error").GetString() ?? "Request failed.";
             }
             catch { msg = "Request failed."; }
             throw new Exception(msg);
